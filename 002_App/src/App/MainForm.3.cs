@@ -34,7 +34,7 @@ namespace App
 								// Attributes.Size must be set to the structure's marshalled size
 								// before GetAttributes, because the native call reads it to check
 								// the layout it is given.
-								if (gotAttributes && deviceInfo.Attributes.ProductId == MainForm.ExpectedType)
+								if (gotAttributes && deviceInfo.Attributes.VendorId == MainForm.ExpectedType)
 								{
 									count += ConfigReader.GetInt(3924);
 								}

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Text;
+using ErrorCode = RenreTor.RESULT;
 
 namespace App
 {

@@ -1,4 +1,5 @@
 namespace App {
+    using ErrorCode = RenreTor.RESULT;
     using System;
     using System.IO;
     using System.Windows.Forms;
@@ -12,15 +13,15 @@ namespace App {
         protected void RunScan(object sender, System.EventArgs e) {
             bool hasChanges = false;
             int index = 0;
-            // Any entry with a nonzero first status byte means work is already queued, and the
-            // scan returns without doing anything.
+            // Only entries with a nonzero first status byte are queued; with none queued the scan
+            // returns without doing anything.
             while ((index < MainForm.Entries.Count)) {
                 if ((MainForm.Entries[index].Status[0] != 0)) {
                     hasChanges = true;
                 }
                 index = index + 1;
             }
-            if (hasChanges) {
+            if (!hasChanges) {
                 return;
             }
             if (MainForm.ConfirmBeforeScan) {
@@ -39,6 +40,7 @@ namespace App {
             this.CountLabel.Text = "";
             this.TimeLabel.Text = "";
             this.ErrorLabel.Text = "";
+            this.ClearInputs();
             MainForm.ShowAlerts = false;
             MainForm.EnableLogging = false;
             MainForm.AutoStart = false;
