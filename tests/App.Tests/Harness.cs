@@ -80,6 +80,7 @@ namespace App.Tests
         }
 
         public int Stage { get { return BootStage; } }
+        public Button UpdateButton { get { return ActionButton; } }
         public bool Key(Keys key) { Message message = new Message(); return ProcessCmdKey(ref message, key); }
         public int CountUnits() { return CountMatchingDevices(); }
         public void Program(int index) { ProgramDevice(index); }
