@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using App;
@@ -86,13 +87,13 @@ namespace App.Tests
         public void Program(int index) { ProgramDevice(index); }
         public string FirmwareColumnOf(int row) { return Cell(row, 1); }
 
-        /// <summary>Presses the update button and answers the confirmation it asks for with Yes.</summary>
-        public void PressUpdate()
+        /// <summary>Runs an action of the window, answering with Yes any confirmation it asks for.</summary>
+        public void Confirmed(Action action)
         {
             System.Windows.Forms.Timer answer = new System.Windows.Forms.Timer { Interval = 100 };
             answer.Tick += delegate
             {
-                foreach (Form form in Application.OpenForms)
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
                 {
                     if (form != this)
                     {
@@ -101,8 +102,15 @@ namespace App.Tests
                 }
             };
             answer.Start();
-            ActionButton.PerformClick();
+            action();
             answer.Dispose();
+        }
+
+        /// <summary>Shows the window and clicks its update button, as a user does.</summary>
+        public void PressUpdate()
+        {
+            Show();
+            Confirmed(ActionButton.PerformClick);
         }
 
         /// <summary>Runs the window's message loop until done holds, for at most the given seconds.</summary>

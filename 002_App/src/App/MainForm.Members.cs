@@ -150,9 +150,11 @@ namespace App
             ErrorLogger.WriteLog(log.ToString(), string.Empty);
         }
 
-        /// <summary>Empties the device grid once the cache has been emptied, so the next scan numbers the units from 0.</summary>
+        /// <summary>Counts the cached units again; once the cache has been emptied, empties the device grid so
+        /// the next scan numbers the units from 0.</summary>
         protected void RefreshDeviceList()
         {
+            fileCount = Entries.Count;
             if (Entries.Count == 0)
             {
                 nextIndex = 0;
