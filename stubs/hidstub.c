@@ -202,7 +202,7 @@ static slot_t *open_slot(intptr_t handle)
 
 void HidD_GetHidGuid(uint8_t *guid) { memcpy(guid, hid_guid, 16); }
 
-int HidD_GetAttributes(intptr_t handle, uint8_t *attributes)
+uint8_t HidD_GetAttributes(intptr_t handle, uint8_t *attributes)
 {
     pthread_mutex_lock(&lock);
     sync_state();

@@ -26,6 +26,7 @@ namespace App
         public static extern void GetHidGuid(ref Guid hidGuid);
 
         [DllImport("hid.dll", EntryPoint = "HidD_GetAttributes")]
+        [return: MarshalAs(UnmanagedType.U1)]
         public static extern bool GetAttributes(SafeFileHandle device, ref HidAttributes attributes);
 
         [DllImport("kernel32.dll", CharSet = CharSet.Auto, SetLastError = true)]
