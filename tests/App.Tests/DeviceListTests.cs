@@ -14,8 +14,8 @@ namespace App.Tests
             using (Harness form = Harness.Start(2))
             {
                 form.Scan(4);
-                Assert.Equal("1.0.0", form.FirmwareColumnOf(0));
-                Assert.Equal("1.0.0", form.FirmwareColumnOf(1));
+                Assert.Equal("1.0.0", form.Cell(0, 1));
+                Assert.Equal("1.0.0", form.Cell(1, 1));
                 Assert.Equal("2", form.countBox.Text);
                 Assert.True(form.UpdateButton.Enabled);
                 Assert.All(MainForm.Entries, entry => Assert.Equal(1, entry.Status[0]));
@@ -80,7 +80,7 @@ namespace App.Tests
                 Harness.Plug(1);
                 form.Scan(1);
                 Assert.Single(MainForm.Entries);
-                Assert.Equal("", form.FirmwareColumnOf(1));
+                Assert.Equal("", form.Cell(1, 1));
                 Assert.Contains(Messages.Get(1490), MainForm.OutputLog.ToString());
                 Assert.False(form.UpdateButton.Enabled);
             }

@@ -85,7 +85,6 @@ namespace App.Tests
         public bool Key(Keys key) { Message message = new Message(); return ProcessCmdKey(ref message, key); }
         public int CountUnits() { return CountMatchingDevices(); }
         public void Program(int index) { ProgramDevice(index); }
-        public string FirmwareColumnOf(int row) { return Cell(row, 1); }
 
         /// <summary>Runs an action of the window, answering with Yes any confirmation it asks for.</summary>
         public void Confirmed(Action action)

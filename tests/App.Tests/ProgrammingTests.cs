@@ -45,7 +45,7 @@ namespace App.Tests
                 }
                 Assert.Equal("2 out of 2", form.StatusLabel.Text);
                 Assert.Equal("", form.ErrorLabel.Text);
-                Harness.Pump(() => form.FirmwareColumnOf(0) == "2.1.0" && form.FirmwareColumnOf(1) == "2.1.0");
+                Harness.Pump(() => form.Cell(0, 1) == "2.1.0" && form.Cell(1, 1) == "2.1.0");
                 Assert.True(MainForm.Entries.TrueForAll(entry => entry.Status[0] == 0));
             }
         }
