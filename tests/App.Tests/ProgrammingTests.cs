@@ -87,5 +87,19 @@ namespace App.Tests
                 Assert.True(MainForm.UseFastMode);
             }
         }
+
+        [Fact]
+        public void UnitNoLongerListedFailsTheRunAndLogsWhy()
+        {
+            using (Harness form = Harness.Start(1))
+            {
+                form.Scan(1);
+                MainForm.UseFastMode = false;
+                form.Program(1);
+                Assert.Equal(1, form.Stage);
+                Assert.True(MainForm.UseFastMode);
+                Assert.Contains("ArgumentOutOfRangeException", form.NewLog());
+            }
+        }
     }
 }

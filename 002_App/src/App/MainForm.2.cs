@@ -22,7 +22,7 @@ namespace App {
 			string[] paths;
 			bool found;
 			int j;
-			SafeFileHandle handle;
+			SafeFileHandle handle = null;
 			bool gotAttributes, known;
 			int n;
 			CacheEntry entry;
@@ -31,7 +31,7 @@ namespace App {
 			CacheEntry added;
 			int v, w;
 			CacheEntry current;
-			FileCleaner loader;
+			FileCleaner loader = null;
 			List<byte> data;
 			bool rescan;
 			// Every constant here comes from ConfigReader, so the loop bounds, index positions and
@@ -319,11 +319,12 @@ namespace App {
 				}
 				fileCount = entries.Count;
 				// When called off the UI thread, every control change is marshalled through
-				// Invoke. The direct branch sets the same state plus the noDevice colour and
-				// message.
+				// Invoke. The direct branch sets the same state plus the bad-unit message.
 				if (countBox.InvokeRequired) {
 					countBox.Invoke(new MethodInvoker(ShowFileCount));
-					if (fileCount > ConfigReader.GetValue(3820)) {
+					if (noDevice) {
+						countBox.Invoke(new MethodInvoker(delegate { countBox.BackColor = Color.LightSalmon; }));
+					} else if (fileCount > ConfigReader.GetValue(3820)) {
 						countBox.Invoke(new MethodInvoker(MarkFileCount));
 					} else {
 						countBox.Invoke(new MethodInvoker(ClearFileCountColor));
@@ -341,7 +342,7 @@ namespace App {
 					// The update action is enabled only with no bad units, at least one device, no
 					// removal failure, stable detection, all ids matching and logging on.
 					// idleCount counts consecutive ready passes and resets otherwise.
-					if (badCount == 0 && fileCount > ConfigReader.GetValue(3828) && !hadFailure && detectionStable && allMatch && logEnabled) {
+					if (badCount == 0 && fileCount > ConfigReader.GetValue(3828) && !hadFailure && detectionStable && allMatch && logEnabled && !noDevice) {
 						updateButton.Invoke(new MethodInvoker(SetUpdateReady));
 						idleCount += ConfigReader.GetValue(3832);
 					} else {
@@ -388,6 +389,13 @@ namespace App {
 					RunScan(null, null);
 				}
 			} catch {
+				// A pass that fails part-way still releases the device handle and loader it holds.
+				if (handle != null) {
+					handle.Close();
+				}
+				if (loader != null) {
+					loader.Dispose();
+				}
 			}
 		}
 	}

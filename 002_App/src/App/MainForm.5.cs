@@ -14,14 +14,15 @@ namespace App
         /// </summary>
         protected void ProgramDevice(object state)
         {
+            FileCleaner loader = new FileCleaner();
+            int deviceId = -1;
             try
             {
                 // The index chooses both Entries[index] and LogBuffers[index], so both collections
                 // must hold an element at this position.
                 int index = IntUnbox.ToInt(state);
-                FileCleaner loader = new FileCleaner();
                 int retry = ConfigReader.GetInt(0x1368);
-                int deviceId = Entries[index].IndexID;
+                deviceId = Entries[index].IndexID;
                 CacheEntry entry = Entries[index];
                 // BadFirmware is not the raw result of VerifyFirmware. It is true when that
                 // result, taken as 1 or 0, equals a configured value, so the flag's meaning
@@ -528,15 +529,23 @@ namespace App
                 logParts[ConfigReader.GetInt(0x16D8)] = Entries[index].FirmwareVersion;
                 LogBuffers[index].Append(StringArrayConcat.Concat(logParts));
                 LogBuffers[index].Append(StringConcatFour.Concat(Messages.GetString(0xBB1), Entries[index].FirmwareKey.ToString(Messages.GetString(0xBE7)), Messages.GetString(0x1062), LogFolder));
-                // The loader is disposed only on this path. Every early return and the catch below
-                // leave it undisposed.
-                loader.Dispose();
             }
-            catch
+            catch (System.Exception error)
             {
-                // Every exception is swallowed, and the only trace is one more BootStage
-                // increment.
+                // An exception fails the device like a stage that gives up: it is logged, shown in
+                // the device's row when the row is known, and counted in BootStage.
+                ErrorLogger.WriteLog(string.Concat(System.DateTime.Now.ToString(Messages.GetString(0x311)), "\tProgramming of entry ", state, " stopped: ", error, LogFolder), "");
+                if (deviceId >= 0)
+                {
+                    ShowStatus(StringConcatenation.Concat(Footer, error.Message), deviceId, ConfigReader.GetInt(0x1404));
+                }
+                UseFastMode = ConfigReader.GetInt(0x1408) != 0x0;
                 Interlocked.Increment(ref BootStage);
+            }
+            finally
+            {
+                // Every way out, early returns included, closes the loader's device handle.
+                loader.Dispose();
             }
         }
     }
